@@ -1,0 +1,804 @@
+namespace Ixtelin.RIG
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Collections.Specialized;
+    using System.Drawing;
+    using System.IO;
+    using System.Runtime.ExceptionServices;
+    using System.Runtime.InteropServices;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+    using System.Windows.Forms;
+    using System.Collections.ObjectModel;
+
+    public partial class RigWindow : IDisposable
+    {
+        // Fields
+        protected unsafe HWND__* m_hwnd;
+        private InGameStateChangeHandler InGameStateChange_handler;
+        private HotkeyNotificationHandler HotkeyNotification_handler;
+        private TouchHandler Touch_handler;
+        private KeyPressedHandler KeyPressed_handler;
+        private MouseButtonPressedHandler MouseButtonPressed_handler;
+        private ServerStartingHandler ServerStarting_handler;
+        private ServerShuttingDownHandler ServerShuttingDown_handler;
+        private LoadingStateChangeHandler LoadingStateChange_handler;
+        private SetDragRectsHandler SetDragRects_handler;
+        private NotifyTopWindowChangeHandler NotifyTopWindowChange_handler;
+        private NotifyOIMStateChangeHandler NotifyOIMStateChange_handler;
+        private NotifyPopupRequestedHandler NotifyPopupRequested_handler;
+        private AddressChangedHandler AddressChanged_handler;
+        private ConsoleMessageHandler ConsoleMessage_handler;
+        private StatusMessageHandler StatusMessage_handler;
+        private TitleChangedHandler TitleChanged_handler;
+        private LoadEndHandler LoadEnd_handler;
+        private LoadErrorHandler LoadError_handler;
+        private LoadStartedHandler LoadStarted_handler;
+        private NotifyFpsHandler NotifyFps_handler;
+        private RawInputHandler RawInput_handler;
+        private PositionChangedHandler PositionChanged_handler;
+        private OnBeforeBrowseHandler OnBeforeBrowse_handler;
+        private WndProcHandler WndProc_handler;
+        private MessageHandler Message_handler;
+        private unsafe CallbackHelper* m_callbackHelper;
+        private bool m_registered;
+        private bool m_visible;
+        private byte m_alpha;
+        private bool m_allowConsoleMessages;
+        private bool m_allowResizeWithGrip;
+        private bool m_renderOffFocus;
+        private bool m_showInStream;
+        private bool m_clickToActivate;
+        private bool m_recordOnly;
+        private bool m_fullWindowDrag;
+        private bool m_snapToEdge;
+        private bool m_mouseInWindow;
+        private bool m_trackingNcMouse;
+        private bool m_isNavWindow;
+        private readonly List<int> m_unregisterIds;
+        private readonly ObservableCollection<Rectangle> m_dragRects;
+        private readonly List<Rectangle> m_elementRects;
+        private Size m_minimumSize;
+        private string m_documentTitle;
+        private int m_navHeight;
+        private readonly Dictionary<string, MessageDelegate> m_messageDelegates;
+        private readonly ManualResetEvent m_disposeEvent;
+        private static readonly Dictionary<IntPtr, RigWindow> m_windows;
+        internal static CookieVisitor m_visitor;
+
+        static RigWindow()
+        {
+            m_windows = new Dictionary<IntPtr, RigWindow>();
+            m_visitor = null;
+            EnableHardwareRendering();
+        }
+
+        private void DisposeManagedResources()
+        {
+            ReleaseNativeResources();
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    DisposeManagedResources();
+                    return;
+                }
+                finally
+                {
+                    ((IDisposable)m_disposeEvent).Dispose();
+                }
+            }
+            ReleaseNativeResources();
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        public unsafe void Close()
+        {
+            Module1.PostMessageW(this.m_hwnd, 16, 0, 0);
+        }
+
+        public void RegisterHotKey(int id, KeyModifier mods, Keys key)
+        {
+            this.RegisterHotKey(id, mods, key, true);
+        }
+
+        public void Navigate(Uri url)
+        {
+            string URL = url.AbsoluteUri;
+            Url = URL;
+        }
+
+        public void Navigate(string url)
+        {
+            Url = url;
+        }
+
+        public static void DeleteAllCookies()
+        {
+            Module1.IGL_DeleteAllCookies();
+        }
+
+        public static void InitGameCatcher(GameCatcherType catcher)
+        {
+            switch (catcher)
+            {
+                case GameCatcherType.GSS:
+                    Module1.IGL_InitGameCatcher();
+                    return;
+
+                case GameCatcherType.GMS:
+                    Module1.IGL_InitGameCatcherGMS(0);
+                    return;
+            }
+            throw new ArgumentOutOfRangeException("catcher");
+        }
+
+        // Events
+        public event EventHandler<InGameStateChangedEventArgs> InGameStateChanged;
+
+        protected void raise_InGameStateChanged(object value0, InGameStateChangedEventArgs value1)
+        {
+            EventHandler<InGameStateChangedEventArgs> handler = this.InGameStateChanged;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<HotKeyEventArgs> HotKeyPressed;
+
+        protected void raise_HotKeyPressed(object value0, HotKeyEventArgs value1)
+        {
+            EventHandler<HotKeyEventArgs> handler = this.HotKeyPressed;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<TouchEventArgs> Touched;
+
+        protected void raise_Touched(object value0, TouchEventArgs value1)
+        {
+            EventHandler<TouchEventArgs> handler = this.Touched;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<KeyPressedEventArgs> KeyPressed;
+
+        protected void raise_KeyPressed(object value0, KeyPressedEventArgs value1)
+        {
+            EventHandler<KeyPressedEventArgs> handler = this.KeyPressed;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<MouseButtonPressedEventArgs> MouseButtonPressed;
+
+        protected void raise_MouseButtonPressed(object value0, MouseButtonPressedEventArgs value1)
+        {
+            EventHandler<MouseButtonPressedEventArgs> handler = this.MouseButtonPressed;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler ServerStarting;
+
+        protected void raise_ServerStarting(object value0, EventArgs value1)
+        {
+            EventHandler handler = this.ServerStarting;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<ServerStoppingEventArgs> ServerStopping;
+
+        protected void raise_ServerStopping(object value0, ServerStoppingEventArgs value1)
+        {
+            EventHandler<ServerStoppingEventArgs> handler = this.ServerStopping;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
+
+        protected void raise_LoadingStateChanged(object value0, LoadingStateChangedEventArgs value1)
+        {
+            EventHandler<LoadingStateChangedEventArgs> handler = this.LoadingStateChanged;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<SetDragRectsEventArgs> SetDragRects;
+
+        protected void raise_SetDragRects(object value0, SetDragRectsEventArgs value1)
+        {
+            EventHandler<SetDragRectsEventArgs> handler = this.SetDragRects;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<TopWindowChangedEventArgs> TopWindowChanged;
+
+        protected void raise_TopWindowChanged(object value0, TopWindowChangedEventArgs value1)
+        {
+            EventHandler<TopWindowChangedEventArgs> handler = this.TopWindowChanged;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<OIMStateChangedEventArgs> OIMStateChanged;
+
+        protected void raise_OIMStateChanged(object value0, OIMStateChangedEventArgs value1)
+        {
+            EventHandler<OIMStateChangedEventArgs> handler = this.OIMStateChanged;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<PopupRequestedEventArgs> PopupRequested;
+
+        protected void raise_PopupRequested(object value0, PopupRequestedEventArgs value1)
+        {
+            EventHandler<PopupRequestedEventArgs> handler = this.PopupRequested;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<AddressChangedEventArgs> AddressChanged;
+
+        protected void raise_AddressChanged(object value0, AddressChangedEventArgs value1)
+        {
+            EventHandler<AddressChangedEventArgs> obj2 = this.AddressChanged;
+            if (obj2 != null)
+            {
+                obj2(value0, value1);
+            }
+        }
+
+        public event EventHandler<StatusMessageEventArgs> StatusMessage;
+
+        protected void raise_StatusMessage(object value0, StatusMessageEventArgs value1)
+        {
+            EventHandler<StatusMessageEventArgs> handler = this.StatusMessage;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<TitleChangedEventArgs> TitleChanged;
+
+        protected void raise_TitleChanged(object value0, TitleChangedEventArgs value1)
+        {
+            EventHandler<TitleChangedEventArgs> handler = this.TitleChanged;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<LoadedEventArgs> Loaded;
+
+        protected void raise_Loaded(object value0, LoadedEventArgs value1)
+        {
+            EventHandler<LoadedEventArgs> handler = this.Loaded;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<LoadErrorEventArgs> LoadError;
+
+        protected void raise_LoadError(object value0, LoadErrorEventArgs value1)
+        {
+            EventHandler<LoadErrorEventArgs> handler = this.LoadError;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<LoadStartedEventArgs> LoadStarted;
+
+        protected void raise_LoadStarted(object value0, LoadStartedEventArgs value1)
+        {
+            EventHandler<LoadStartedEventArgs> handler = this.LoadStarted;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<NotifyFpsEventArgs> NotifyFps;
+
+        protected void raise_NotifyFps(object value0, NotifyFpsEventArgs value1)
+        {
+            EventHandler<NotifyFpsEventArgs> handler = this.NotifyFps;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<PositionChangedEventArgs> PositionChanged;
+
+        protected void raise_PositionChanged(object value0, PositionChangedEventArgs value1)
+        {
+            EventHandler<PositionChangedEventArgs> handler = this.PositionChanged;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler<BeforeBrowseEventArgs> BeforeBrowse;
+
+        protected void raise_BeforeBrowse(object value0, BeforeBrowseEventArgs value1)
+        {
+            EventHandler<BeforeBrowseEventArgs> handler = this.BeforeBrowse;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler Closing;
+
+        protected void raise_Closing(object value0, EventArgs value1)
+        {
+            EventHandler handler = this.Closing;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler MouseEnter;
+
+        protected void raise_MouseEnter(object value0, EventArgs value1)
+        {
+            EventHandler handler = this.MouseEnter;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public event EventHandler MouseLeave;
+
+        protected void raise_MouseLeave(object value0, EventArgs value1)
+        {
+            EventHandler handler = this.MouseLeave;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public static bool IsInGame
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return Module1.IGL_GetInGameState();
+            }
+        }
+
+        public static bool OverlayInputActive
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return Module1.IGL_GetOverlayInputMode();
+            }
+        }
+
+        public byte Alpha
+        {
+            get
+            {
+                return this.m_alpha;
+            }
+        }
+
+        public bool IsVisible
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_visible;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (value)
+                {
+                    Show();
+                }
+                else
+                {
+                    Hide();
+                }
+            }
+        }
+
+        public unsafe IntPtr Handle
+        {
+            get
+            {
+                return new IntPtr((void*)this.m_hwnd);
+            }
+        }
+
+        public bool AllowConsoleMessages
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_allowConsoleMessages;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                this.m_allowConsoleMessages = value;
+            }
+        }
+
+        public bool AllowResizeWithGrip
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_allowResizeWithGrip;
+            }
+        }
+
+        public bool RenderOffFocus
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_renderOffFocus;
+            }
+        }
+
+        public Size MinimumSize
+        {
+            get
+            {
+                return this.m_minimumSize;
+            }
+            set
+            {
+                this.m_minimumSize = value;
+                if (Width < this.m_minimumSize.Width)
+                {
+                    Width = this.m_minimumSize.Width;
+                }
+                if (Height < this.m_minimumSize.Height)
+                {
+                    Height = this.m_minimumSize.Height;
+                }
+            }
+        }
+
+        public bool FullWindowDrag
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_fullWindowDrag;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (value != this.m_fullWindowDrag)
+                {
+                    this.m_fullWindowDrag = value;
+                    ResetDragRects();
+                }
+            }
+        }
+
+        public ObservableCollection<Rectangle> DragRects
+        {
+            get
+            {
+                return this.m_dragRects;
+            }
+        }
+
+        public unsafe bool TopMost
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return ((byte)((Module1.GetWindowLongW(this.m_hwnd, -20) >> 3) & 1)) != 0;
+            }
+        }
+
+        public bool ShowInTaskbar
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                unsafe
+                {
+                    bool result = ((byte)((~(Module1.GetWindowLongW(this.m_hwnd, -20) >> 7) & 1))) != 0;
+                    return result;
+                }
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                unsafe
+                {
+                    if (value)
+                    {
+                        Module1.IGL_SetTaskBarContainer(this.m_hwnd);
+                    }
+                    else
+                    {
+                        Module1.IGL_SetNoTaskBarContainer(this.m_hwnd);
+                    }
+                }
+            }
+        }
+
+        public bool SnapToEdge
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_snapToEdge;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                this.m_snapToEdge = value;
+            }
+        }
+
+        public string DocumentTitle
+        {
+            get
+            {
+                return "";
+            }
+        }
+
+        public bool ShowInStream
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_showInStream;
+            }
+        }
+
+        public int NavHeight
+        {
+            get
+            {
+                return this.m_navHeight;
+            }
+        }
+
+        public bool ClickToActivate
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_clickToActivate;
+            }
+        }
+
+        public bool RecordOnly
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_recordOnly;
+            }
+        }
+
+        protected string FormatUrl(string url)
+        {
+            if (url.StartsWith("about:"))
+            {
+                return url;
+            }
+            if ((!url.StartsWith("http") && !url.Contains(@":\")) && !url.StartsWith("www"))
+            {
+                url = Path.Combine(Application.StartupPath, url);
+            }
+            return url;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        protected virtual bool WndProc(uint msg, uint wParam, int lParam)
+        {
+            return false;
+        }
+
+        private void Initialize()
+        {
+            unsafe
+            {
+                CallbackHelper* ptrArray;
+                CallbackHelper* pTR = (CallbackHelper*)((void*)Module1.@new(0x70L));
+                int num = 0;
+                try
+                {
+                    if (pTR != null)
+                    {
+                        ptrArray = Module1.agn(pTR, this.m_hwnd);
+                    }
+                    else
+                    {
+                        ptrArray = null;
+                    }
+                    num = 1;
+                }
+                finally
+                {
+                    if (num == 0)
+                    {
+                        Module1.delete(pTR, (long)0x70L);
+                    }
+                }
+                this.m_callbackHelper = ptrArray;
+                Module1.IGL_RegisterCallbacks(this.m_hwnd, (IIGL_Callbacks*)ptrArray);
+                SetupCallbackHelper();
+                ShowInGame = true;
+                IntPtr ptr = new IntPtr((void*)this.m_hwnd);
+                m_windows.Add(ptr, this);
+                this.m_dragRects.CollectionChanged += new NotifyCollectionChangedEventHandler(this.HandleDragRectsChanged);
+                MinimumSize = new Size(100, 100);
+                Module1.IGL_RegisterRawInputInGame(this.m_hwnd);
+                RegisterMessage("RigWindow.AddDragRects", new MessageDelegate(this.HandleMessage_AddDragRect));
+                RegisterMessage("RigWindow.Close", new MessageDelegate(this.HandleMessage_Close));
+            }
+        }
+
+        [IndexerName("Rect")]
+        private unsafe tagRECT* this[tagRECT* r]
+        {
+            get
+            {
+                Point position = Position;
+                Size size = Size;
+                *((int*)r) = position.X;
+                *((int*)r + 2) = size.Width + position.X;
+                *((int*)r + 1) = position.Y;
+                *((int*)r + 3) = size.Height + position.Y;
+                return r;
+            }
+        }
+
+        private bool ShowInGame
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                return this.m_registered;
+            }
+        }
+
+        private void HandleDragRectsChanged(object sender, NotifyCollectionChangedEventArgs args)
+        {
+            ResetDragRects();
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool HandleMessage_AddDragRect(RigWindow window, string name, MessageArgument[] arguments)
+        {
+            this.m_elementRects.Clear();
+            foreach (ListArgument arg in ((ListArgument)arguments[0]).Value)
+            {
+                if (arg.Value.Count >= 4)
+                {
+                    this.m_elementRects.Add(new Rectangle { X = ((IntArgument)arg[0]).Value, Y = ((IntArgument)arg[1]).Value, Width = ((IntArgument)arg[2]).Value, Height = ((IntArgument)arg[3]).Value });
+                }
+            }
+            this.ResetDragRects();
+            return true;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool HandleMessage_Close(RigWindow window, string name, MessageArgument[] arguments)
+        {
+            this.Close();
+            return true;
+        }
+
+        private delegate void AddressChangedHandler(string address);
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe delegate bool ConsoleMessageHandler(CefBrowser* browser, string message, string source, int line);
+
+        private unsafe delegate void HotkeyNotificationHandler(HWND__* hWnd, int id, int mods, int vkey);
+
+        private unsafe delegate void InGameStateChangeHandler(HWND__* hWnd, CefBrowser* browser, [MarshalAs(UnmanagedType.U1)] bool inGameState, HWND__* hGameWindow);
+
+        private unsafe delegate void KeyPressedHandler(HWND__* hWnd, uint nMsg, ushort usVKey);
+
+        private unsafe delegate void LoadEndHandler(CefBrowser* browser, CefFrame* frame, int httpStatusCode);
+
+        private unsafe delegate void LoadErrorHandler(CefBrowser* browser, CefFrame* frame, CefErrorCode errorCode, string errorText, string failedUrl);
+
+        private unsafe delegate void LoadStartedHandler(CefBrowser* browser, CefFrame* frame);
+
+        private unsafe delegate void LoadingStateChangeHandler(CefBrowser* browser, [MarshalAs(UnmanagedType.U1)] bool isLoading, [MarshalAs(UnmanagedType.U1)] bool canGoBack, [MarshalAs(UnmanagedType.U1)] bool canGoForward);
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe delegate bool MessageHandler(void* message);
+
+        private unsafe delegate void MouseButtonPressedHandler(HWND__* hWnd, ushort usButton, ushort usState);
+
+        private unsafe delegate void NotifyFpsHandler(HWND__* hWnd, uint fps);
+
+        private unsafe delegate void NotifyOIMStateChangeHandler(HWND__* hWnd, [MarshalAs(UnmanagedType.U1)] bool enabled, HWND__* hWndTop);
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private delegate bool NotifyPopupRequestedHandler(string url);
+
+        private unsafe delegate void NotifyTopWindowChangeHandler(HWND__* hWnd);
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe delegate bool OnBeforeBrowseHandler(HWND__* hWnd, string url, [MarshalAs(UnmanagedType.U1)] bool isRedirect);
+
+        private unsafe delegate void PositionChangedHandler(HWND__* hWnd, Point newPosition);
+
+        private unsafe delegate void RawInputHandler(HWND__* hWnd, tagRAWINPUT* prawInput);
+
+        private unsafe delegate void ServerShuttingDownHandler(HWND__* hWnd, [MarshalAs(UnmanagedType.U1)] bool bySetup);
+
+        private unsafe delegate void ServerStartingHandler(HWND__* hWnd);
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe delegate bool SetDragRectsHandler(HWND__* hWnd);
+
+        private unsafe delegate void StatusMessageHandler(CefBrowser* browser, string message);
+
+        private unsafe delegate void TitleChangedHandler(CefBrowser* browser, string title);
+
+        private unsafe delegate void TouchHandler(HWND__* hWnd, uint ContactId, int LastX, int LastY, uint Events);
+
+        private unsafe delegate int WndProcHandler(HWND__* hWnd, uint msg, uint wParam, int lParam, bool* consumed);
+    }
+}
