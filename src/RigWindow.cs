@@ -597,7 +597,7 @@ namespace Ixtelin.RIG
         {
             get
             {
-                return "";
+                return this.m_documentTitle;
             }
         }
 
@@ -660,7 +660,7 @@ namespace Ixtelin.RIG
             unsafe
             {
                 CallbackHelper* ptrArray;
-                CallbackHelper* pTR = (CallbackHelper*)((void*)Module1.@new(0x70L));
+                CallbackHelper* pTR = (CallbackHelper*)((void*)Module1.@new(sizeof(CallbackHelper)));
                 int num = 0;
                 try
                 {
@@ -678,7 +678,7 @@ namespace Ixtelin.RIG
                 {
                     if (num == 0)
                     {
-                        Module1.delete(pTR, (long)0x70L);
+                        Module1.delete(pTR, (long)sizeof(CallbackHelper));
                     }
                 }
                 this.m_callbackHelper = ptrArray;
@@ -716,6 +716,22 @@ namespace Ixtelin.RIG
             get
             {
                 return this.m_registered;
+            }
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                this.m_registered = value;
+                unsafe
+                {
+                    if (value)
+                    {
+                        Module1.IGL_RegisterWindow(this.m_hwnd);
+                    }
+                    else
+                    {
+                        Module1.IGL_UnregisterWindow(this.m_hwnd);
+                    }
+                }
             }
         }
 
