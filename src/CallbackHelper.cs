@@ -11,15 +11,9 @@ namespace Ixtelin.RIG
 
     internal static unsafe partial class Module1
     {
-        public static void* @new(long size)
-        {
-            return Marshal.AllocHGlobal(new IntPtr(size)).ToPointer();
-        }
+        public static void* @new(long size) => Marshal.AllocHGlobal(new IntPtr(size)).ToPointer();
 
-        public static void delete(void* pointer, long size)
-        {
-            Marshal.FreeHGlobal(new IntPtr(pointer));
-        }
+        public static void delete(void* pointer, long size) => Marshal.FreeHGlobal(new IntPtr(pointer));
 
         public static CallbackHelper* agn(CallbackHelper* helper, HWND__* hwnd)
         {

@@ -723,14 +723,7 @@ namespace Ixtelin.RIG
                 this.m_registered = value;
                 unsafe
                 {
-                    if (value)
-                    {
-                        Module1.IGL_RegisterWindow(this.m_hwnd);
-                    }
-                    else
-                    {
-                        Module1.IGL_UnregisterWindow(this.m_hwnd);
-                    }
+                    Module1.IGL_RegisterWindow(this.m_hwnd, value);
                 }
             }
         }

@@ -5,7 +5,6 @@ namespace Ixtelin.RIG
     using System.Collections.ObjectModel;
     using System.ComponentModel;
     using System.Drawing;
-    using System.Runtime.InteropServices;
     using System.Windows.Forms;
 
     [Flags]
@@ -23,31 +22,20 @@ namespace Ixtelin.RIG
         GMS
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     public delegate bool MessageDelegate(RigWindow window, string name, MessageArgument[] arguments);
 
     public abstract class MessageArgument
     {
     }
 
-    public class IntArgument : MessageArgument
+    public class IntArgument(int value) : MessageArgument
     {
-        public IntArgument(int value)
-        {
-            this.Value = value;
-        }
-
-        public int Value { get; }
+        public int Value { get; } = value;
     }
 
-    public class ListArgument : MessageArgument
+    public class ListArgument(IList<MessageArgument> value) : MessageArgument
     {
-        public ListArgument(IList<MessageArgument> value)
-        {
-            this.Value = new ReadOnlyCollection<MessageArgument>(value);
-        }
-
-        public ReadOnlyCollection<MessageArgument> Value { get; }
+        public ReadOnlyCollection<MessageArgument> Value { get; } = new ReadOnlyCollection<MessageArgument>(value);
 
         public MessageArgument this[int index]
         {
@@ -62,230 +50,127 @@ namespace Ixtelin.RIG
     {
     }
 
-    public class InGameStateChangedEventArgs : EventArgs
+    public class InGameStateChangedEventArgs(bool inGame, IntPtr gameWindow) : EventArgs
     {
-        public InGameStateChangedEventArgs(bool inGame, IntPtr gameWindow)
-        {
-            this.InGame = inGame;
-            this.GameWindow = gameWindow;
-        }
+        public bool InGame { get; } = inGame;
 
-        public bool InGame { get; }
-
-        public IntPtr GameWindow { get; }
+        public IntPtr GameWindow { get; } = gameWindow;
     }
 
-    public class HotKeyEventArgs : EventArgs
+    public class HotKeyEventArgs(int id, KeyModifier modifiers, Keys key) : EventArgs
     {
-        public HotKeyEventArgs(int id, KeyModifier modifiers, Keys key)
-        {
-            this.Id = id;
-            this.Modifiers = modifiers;
-            this.Key = key;
-        }
+        public int Id { get; } = id;
 
-        public int Id { get; }
+        public KeyModifier Modifiers { get; } = modifiers;
 
-        public KeyModifier Modifiers { get; }
-
-        public Keys Key { get; }
+        public Keys Key { get; } = key;
     }
 
-    public class TouchEventArgs : EventArgs
+    public class TouchEventArgs(uint contactId, Point position, uint events) : EventArgs
     {
-        public TouchEventArgs(uint contactId, Point position, uint events)
-        {
-            this.ContactId = contactId;
-            this.Position = position;
-            this.Events = events;
-        }
+        public uint ContactId { get; } = contactId;
 
-        public uint ContactId { get; }
+        public Point Position { get; } = position;
 
-        public Point Position { get; }
-
-        public uint Events { get; }
+        public uint Events { get; } = events;
     }
 
-    public class KeyPressedEventArgs : EventArgs
+    public class KeyPressedEventArgs(uint message, Keys key) : EventArgs
     {
-        public KeyPressedEventArgs(uint message, Keys key)
-        {
-            this.Message = message;
-            this.Key = key;
-        }
+        public uint Message { get; } = message;
 
-        public uint Message { get; }
-
-        public Keys Key { get; }
+        public Keys Key { get; } = key;
     }
 
-    public class MouseButtonPressedEventArgs : EventArgs
+    public class MouseButtonPressedEventArgs(MouseButtons button, bool pressed) : EventArgs
     {
-        public MouseButtonPressedEventArgs(MouseButtons button, bool pressed)
-        {
-            this.Button = button;
-            this.Pressed = pressed;
-        }
+        public MouseButtons Button { get; } = button;
 
-        public MouseButtons Button { get; }
-
-        public bool Pressed { get; }
+        public bool Pressed { get; } = pressed;
     }
 
-    public class ServerStoppingEventArgs : EventArgs
+    public class ServerStoppingEventArgs(bool bySetup) : EventArgs
     {
-        public ServerStoppingEventArgs(bool bySetup)
-        {
-            this.BySetup = bySetup;
-        }
-
-        public bool BySetup { get; }
+        public bool BySetup { get; } = bySetup;
     }
 
-    public class LoadingStateChangedEventArgs : EventArgs
+    public class LoadingStateChangedEventArgs(bool isLoading, bool canGoBack, bool canGoForward) : EventArgs
     {
-        public LoadingStateChangedEventArgs(bool isLoading, bool canGoBack, bool canGoForward)
-        {
-            this.IsLoading = isLoading;
-            this.CanGoBack = canGoBack;
-            this.CanGoForward = canGoForward;
-        }
+        public bool IsLoading { get; } = isLoading;
 
-        public bool IsLoading { get; }
+        public bool CanGoBack { get; } = canGoBack;
 
-        public bool CanGoBack { get; }
-
-        public bool CanGoForward { get; }
+        public bool CanGoForward { get; } = canGoForward;
     }
 
     public class SetDragRectsEventArgs : EventArgs
     {
     }
 
-    public class TopWindowChangedEventArgs : EventArgs
+    public class TopWindowChangedEventArgs(IntPtr topWindow) : EventArgs
     {
-        public TopWindowChangedEventArgs(IntPtr topWindow)
-        {
-            this.TopWindow = topWindow;
-        }
-
-        public IntPtr TopWindow { get; }
+        public IntPtr TopWindow { get; } = topWindow;
     }
 
-    public class OIMStateChangedEventArgs : EventArgs
+    public class OIMStateChangedEventArgs(bool enabled, IntPtr topWindow) : EventArgs
     {
-        public OIMStateChangedEventArgs(bool enabled, IntPtr topWindow)
-        {
-            this.Enabled = enabled;
-            this.TopWindow = topWindow;
-        }
+        public bool Enabled { get; } = enabled;
 
-        public bool Enabled { get; }
-
-        public IntPtr TopWindow { get; }
+        public IntPtr TopWindow { get; } = topWindow;
     }
 
-    public class PopupRequestedEventArgs : HandledEventArgs
+    public class PopupRequestedEventArgs(string url) : HandledEventArgs
     {
-        public PopupRequestedEventArgs(string url)
-        {
-            this.Url = url;
-        }
-
-        public string Url { get; }
+        public string Url { get; } = url;
     }
 
-    public class AddressChangedEventArgs : EventArgs
+    public class AddressChangedEventArgs(string address) : EventArgs
     {
-        public AddressChangedEventArgs(string address)
-        {
-            this.Address = address;
-        }
-
-        public string Address { get; }
+        public string Address { get; } = address;
     }
 
-    public class StatusMessageEventArgs : EventArgs
+    public class StatusMessageEventArgs(string message) : EventArgs
     {
-        public StatusMessageEventArgs(string message)
-        {
-            this.Message = message;
-        }
-
-        public string Message { get; }
+        public string Message { get; } = message;
     }
 
-    public class TitleChangedEventArgs : EventArgs
+    public class TitleChangedEventArgs(string title) : EventArgs
     {
-        public TitleChangedEventArgs(string title)
-        {
-            this.Title = title;
-        }
-
-        public string Title { get; }
+        public string Title { get; } = title;
     }
 
-    public class LoadedEventArgs : EventArgs
+    public class LoadedEventArgs(int httpStatusCode) : EventArgs
     {
-        public LoadedEventArgs(int httpStatusCode)
-        {
-            this.HttpStatusCode = httpStatusCode;
-        }
-
-        public int HttpStatusCode { get; }
+        public int HttpStatusCode { get; } = httpStatusCode;
     }
 
-    public class LoadErrorEventArgs : EventArgs
+    public class LoadErrorEventArgs(int errorCode, string errorText, string failedUrl) : EventArgs
     {
-        public LoadErrorEventArgs(int errorCode, string errorText, string failedUrl)
-        {
-            this.ErrorCode = errorCode;
-            this.ErrorText = errorText;
-            this.FailedUrl = failedUrl;
-        }
+        public int ErrorCode { get; } = errorCode;
 
-        public int ErrorCode { get; }
+        public string ErrorText { get; } = errorText;
 
-        public string ErrorText { get; }
-
-        public string FailedUrl { get; }
+        public string FailedUrl { get; } = failedUrl;
     }
 
     public class LoadStartedEventArgs : EventArgs
     {
     }
 
-    public class NotifyFpsEventArgs : EventArgs
+    public class NotifyFpsEventArgs(uint fps) : EventArgs
     {
-        public NotifyFpsEventArgs(uint fps)
-        {
-            this.Fps = fps;
-        }
-
-        public uint Fps { get; }
+        public uint Fps { get; } = fps;
     }
 
-    public class PositionChangedEventArgs : EventArgs
+    public class PositionChangedEventArgs(Point position) : EventArgs
     {
-        public PositionChangedEventArgs(Point position)
-        {
-            this.Position = position;
-        }
-
-        public Point Position { get; }
+        public Point Position { get; } = position;
     }
 
-    public class BeforeBrowseEventArgs : CancelEventArgs
+    public class BeforeBrowseEventArgs(string url, bool isRedirect) : CancelEventArgs
     {
-        public BeforeBrowseEventArgs(string url, bool isRedirect)
-        {
-            this.Url = url;
-            this.IsRedirect = isRedirect;
-        }
+        public string Url { get; } = url;
 
-        public string Url { get; }
-
-        public bool IsRedirect { get; }
+        public bool IsRedirect { get; } = isRedirect;
     }
 }
