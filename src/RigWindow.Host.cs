@@ -46,7 +46,6 @@ namespace Ixtelin.RIG
             {
                 Module1.IGL_UnregisterHotKey(this.m_hwnd, id);
             }
-            this.m_unregisterIds.Clear();
             Module1.IGL_DestroyWindow(this.m_hwnd);
             m_windows.Remove(this.Handle);
             Module1.delete(this.m_callbackHelper, sizeof(CallbackHelper));

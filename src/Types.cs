@@ -37,13 +37,7 @@ namespace Ixtelin.RIG
     {
         public ReadOnlyCollection<MessageArgument> Value { get; } = new ReadOnlyCollection<MessageArgument>(value);
 
-        public MessageArgument this[int index]
-        {
-            get
-            {
-                return this.Value[index];
-            }
-        }
+        public MessageArgument this[int index] => this.Value[index];
     }
 
     internal class CookieVisitor
