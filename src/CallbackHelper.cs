@@ -9,7 +9,7 @@ namespace Ixtelin.RIG
         public HWND__* m_hwnd;
     }
 
-    internal static unsafe partial class Module1
+    internal static unsafe partial class NativeMethods
     {
         public static void* @new(long size) => Marshal.AllocHGlobal(new IntPtr(size)).ToPointer();
 

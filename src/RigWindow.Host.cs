@@ -28,13 +28,13 @@ namespace Ixtelin.RIG
             this.m_clickToActivate = clickToActivate;
             this.m_recordOnly = recordOnly;
             this.m_navHeight = navHeight;
-            this.m_hwnd = Module1.IGL_CreateWindow(position.X, position.Y, size.Width, size.Height, alpha, allowResizeWithGrip, renderOffFocus, showInStream, clickToActivate, recordOnly, navHeight);
+            this.m_hwnd = NativeMethods.IGL_CreateWindow(position.X, position.Y, size.Width, size.Height, alpha, allowResizeWithGrip, renderOffFocus, showInStream, clickToActivate, recordOnly, navHeight);
             this.Initialize();
         }
 
         ~RigWindow() => this.Dispose(false);
 
-        private static void EnableHardwareRendering() => Module1.IGL_EnableHardwareRendering();
+        private static void EnableHardwareRendering() => NativeMethods.IGL_EnableHardwareRendering();
 
         private void ReleaseNativeResources()
         {
@@ -44,18 +44,18 @@ namespace Ixtelin.RIG
             }
             foreach (int id in this.m_unregisterIds)
             {
-                Module1.IGL_UnregisterHotKey(this.m_hwnd, id);
+                NativeMethods.IGL_UnregisterHotKey(this.m_hwnd, id);
             }
-            Module1.IGL_DestroyWindow(this.m_hwnd);
+            NativeMethods.IGL_DestroyWindow(this.m_hwnd);
             m_windows.Remove(this.Handle);
-            Module1.delete(this.m_callbackHelper, sizeof(CallbackHelper));
+            NativeMethods.delete(this.m_callbackHelper, sizeof(CallbackHelper));
             this.m_callbackHelper = null;
             this.m_hwnd = null;
         }
 
         public void RegisterHotKey(int id, KeyModifier mods, Keys key, bool unregisterOnDispose)
         {
-            Module1.IGL_RegisterHotKey(this.m_hwnd, id, (int)mods, (int)key);
+            NativeMethods.IGL_RegisterHotKey(this.m_hwnd, id, (int)mods, (int)key);
             if (unregisterOnDispose)
             {
                 this.m_unregisterIds.Add(id);
@@ -66,19 +66,19 @@ namespace Ixtelin.RIG
 
         public string Url
         {
-            get => Module1.IGL_GetUrl(this.m_hwnd);
-            set => Module1.IGL_Navigate(this.m_hwnd, this.FormatUrl(value));
+            get => NativeMethods.IGL_GetUrl(this.m_hwnd);
+            set => NativeMethods.IGL_Navigate(this.m_hwnd, this.FormatUrl(value));
         }
 
         public void Show()
         {
-            Module1.ShowWindow(this.m_hwnd, 5);
+            NativeMethods.ShowWindow(this.m_hwnd, 5);
             this.m_visible = true;
         }
 
         public void Hide()
         {
-            Module1.ShowWindow(this.m_hwnd, 0);
+            NativeMethods.ShowWindow(this.m_hwnd, 0);
             this.m_visible = false;
         }
 
@@ -87,7 +87,7 @@ namespace Ixtelin.RIG
             get
             {
                 tagRECT rect;
-                Module1.GetWindowRect(this.m_hwnd, &rect);
+                NativeMethods.GetWindowRect(this.m_hwnd, &rect);
                 return Rectangle.FromLTRB(rect.left, rect.top, rect.right, rect.bottom);
             }
         }
@@ -96,14 +96,14 @@ namespace Ixtelin.RIG
         {
             get => this.Bounds.Location;
             // SWP_NOSIZE | SWP_NOZORDER
-            set => Module1.SetWindowPos(this.m_hwnd, null, value.X, value.Y, 0, 0, 5);
+            set => NativeMethods.SetWindowPos(this.m_hwnd, null, value.X, value.Y, 0, 0, 5);
         }
 
         public Size Size
         {
             get => this.Bounds.Size;
             // SWP_NOMOVE | SWP_NOZORDER
-            set => Module1.SetWindowPos(this.m_hwnd, null, 0, 0, value.Width, value.Height, 6);
+            set => NativeMethods.SetWindowPos(this.m_hwnd, null, 0, 0, value.Width, value.Height, 6);
         }
 
         public int Width
@@ -124,7 +124,7 @@ namespace Ixtelin.RIG
             tagRECT[] native = rects.Select(r => new tagRECT { left = r.Left, top = r.Top, right = r.Right, bottom = r.Bottom }).ToArray();
             fixed (tagRECT* pointer = native)
             {
-                Module1.IGL_SetDragRects(this.m_hwnd, pointer, native.Length);
+                NativeMethods.IGL_SetDragRects(this.m_hwnd, pointer, native.Length);
             }
         }
 
@@ -243,7 +243,7 @@ namespace Ixtelin.RIG
             {
                 tagRECT rect;
                 tagRECT* r = this[&rect];
-                newPosition = new Point(Snap(r->left, r->right, Module1.GetSystemMetrics(0)), Snap(r->top, r->bottom, Module1.GetSystemMetrics(1)));
+                newPosition = new Point(Snap(r->left, r->right, NativeMethods.GetSystemMetrics(0)), Snap(r->top, r->bottom, NativeMethods.GetSystemMetrics(1)));
                 this.Position = newPosition;
             }
             raise_PositionChanged(this, new PositionChangedEventArgs(newPosition));
@@ -292,16 +292,16 @@ namespace Ixtelin.RIG
 
         private bool OnMessage(void* message)
         {
-            string name = Module1.CefProcessMessage_GetName(message);
-            return this.m_messageDelegates.TryGetValue(name, out MessageDelegate handler) && handler(this, name, ReadArguments(Module1.CefProcessMessage_GetArgumentList(message)));
+            string name = NativeMethods.CefProcessMessage_GetName(message);
+            return this.m_messageDelegates.TryGetValue(name, out MessageDelegate handler) && handler(this, name, ReadArguments(NativeMethods.CefProcessMessage_GetArgumentList(message)));
         }
 
         private static MessageArgument[] ReadArguments(void* list)
         {
-            MessageArgument[] arguments = new MessageArgument[Module1.CefListValue_GetSize(list)];
+            MessageArgument[] arguments = new MessageArgument[NativeMethods.CefListValue_GetSize(list)];
             for (int i = 0; i < arguments.Length; i++)
             {
-                arguments[i] = Module1.CefListValue_GetType(list, i) == CefValueType.VTYPE_LIST ? new ListArgument(ReadArguments(Module1.CefListValue_GetList(list, i))) : new IntArgument(Module1.CefListValue_GetInt(list, i));
+                arguments[i] = NativeMethods.CefListValue_GetType(list, i) == CefValueType.VTYPE_LIST ? new ListArgument(ReadArguments(NativeMethods.CefListValue_GetList(list, i))) : new IntArgument(NativeMethods.CefListValue_GetInt(list, i));
             }
             return arguments;
         }

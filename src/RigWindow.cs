@@ -105,7 +105,7 @@ namespace Ixtelin.RIG
 
         public unsafe void Close()
         {
-            Module1.PostMessageW(this.m_hwnd, 16, 0, 0);
+            NativeMethods.PostMessageW(this.m_hwnd, 16, 0, 0);
         }
 
         public void RegisterHotKey(int id, KeyModifier mods, Keys key)
@@ -126,7 +126,7 @@ namespace Ixtelin.RIG
 
         public static void DeleteAllCookies()
         {
-            Module1.IGL_DeleteAllCookies();
+            NativeMethods.IGL_DeleteAllCookies();
         }
 
         public static void InitGameCatcher(GameCatcherType catcher)
@@ -134,11 +134,11 @@ namespace Ixtelin.RIG
             switch (catcher)
             {
                 case GameCatcherType.GSS:
-                    Module1.IGL_InitGameCatcher();
+                    NativeMethods.IGL_InitGameCatcher();
                     return;
 
                 case GameCatcherType.GMS:
-                    Module1.IGL_InitGameCatcherGMS(0);
+                    NativeMethods.IGL_InitGameCatcherGMS(0);
                     return;
             }
             throw new ArgumentOutOfRangeException("catcher");
@@ -414,7 +414,7 @@ namespace Ixtelin.RIG
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return Module1.IGL_GetInGameState();
+                return NativeMethods.IGL_GetInGameState();
             }
         }
 
@@ -423,7 +423,7 @@ namespace Ixtelin.RIG
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return Module1.IGL_GetOverlayInputMode();
+                return NativeMethods.IGL_GetOverlayInputMode();
             }
         }
 
@@ -547,7 +547,7 @@ namespace Ixtelin.RIG
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return ((byte)((Module1.GetWindowLongW(this.m_hwnd, -20) >> 3) & 1)) != 0;
+                return ((byte)((NativeMethods.GetWindowLongW(this.m_hwnd, -20) >> 3) & 1)) != 0;
             }
         }
 
@@ -558,7 +558,7 @@ namespace Ixtelin.RIG
             {
                 unsafe
                 {
-                    bool result = ((byte)((~(Module1.GetWindowLongW(this.m_hwnd, -20) >> 7) & 1))) != 0;
+                    bool result = ((byte)((~(NativeMethods.GetWindowLongW(this.m_hwnd, -20) >> 7) & 1))) != 0;
                     return result;
                 }
             }
@@ -569,11 +569,11 @@ namespace Ixtelin.RIG
                 {
                     if (value)
                     {
-                        Module1.IGL_SetTaskBarContainer(this.m_hwnd);
+                        NativeMethods.IGL_SetTaskBarContainer(this.m_hwnd);
                     }
                     else
                     {
-                        Module1.IGL_SetNoTaskBarContainer(this.m_hwnd);
+                        NativeMethods.IGL_SetNoTaskBarContainer(this.m_hwnd);
                     }
                 }
             }
@@ -660,13 +660,13 @@ namespace Ixtelin.RIG
             unsafe
             {
                 CallbackHelper* ptrArray;
-                CallbackHelper* pTR = (CallbackHelper*)((void*)Module1.@new(sizeof(CallbackHelper)));
+                CallbackHelper* pTR = (CallbackHelper*)((void*)NativeMethods.@new(sizeof(CallbackHelper)));
                 int num = 0;
                 try
                 {
                     if (pTR != null)
                     {
-                        ptrArray = Module1.agn(pTR, this.m_hwnd);
+                        ptrArray = NativeMethods.agn(pTR, this.m_hwnd);
                     }
                     else
                     {
@@ -678,18 +678,18 @@ namespace Ixtelin.RIG
                 {
                     if (num == 0)
                     {
-                        Module1.delete(pTR, (long)sizeof(CallbackHelper));
+                        NativeMethods.delete(pTR, (long)sizeof(CallbackHelper));
                     }
                 }
                 this.m_callbackHelper = ptrArray;
-                Module1.IGL_RegisterCallbacks(this.m_hwnd, (IIGL_Callbacks*)ptrArray);
+                NativeMethods.IGL_RegisterCallbacks(this.m_hwnd, (IIGL_Callbacks*)ptrArray);
                 SetupCallbackHelper();
                 ShowInGame = true;
                 IntPtr ptr = new IntPtr((void*)this.m_hwnd);
                 m_windows.Add(ptr, this);
                 this.m_dragRects.CollectionChanged += new NotifyCollectionChangedEventHandler(this.HandleDragRectsChanged);
                 MinimumSize = new Size(100, 100);
-                Module1.IGL_RegisterRawInputInGame(this.m_hwnd);
+                NativeMethods.IGL_RegisterRawInputInGame(this.m_hwnd);
                 RegisterMessage("RigWindow.AddDragRects", new MessageDelegate(this.HandleMessage_AddDragRect));
                 RegisterMessage("RigWindow.Close", new MessageDelegate(this.HandleMessage_Close));
             }
@@ -723,7 +723,7 @@ namespace Ixtelin.RIG
                 this.m_registered = value;
                 unsafe
                 {
-                    Module1.IGL_RegisterWindow(this.m_hwnd, value);
+                    NativeMethods.IGL_RegisterWindow(this.m_hwnd, value);
                 }
             }
         }

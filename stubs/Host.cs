@@ -74,7 +74,7 @@ namespace Ixtelin.RIG
         public void* RawInput, PositionChanged, OnBeforeBrowse, WndProc, Message;
     }
 
-    internal static unsafe partial class Module1
+    internal static unsafe partial class NativeMethods
     {
         private static int s_lastHandle;
         internal static readonly List<object> s_cefValues = new List<object>();
@@ -348,8 +348,8 @@ namespace Ixtelin.RIG
         // arguments: ints and object[] lists of them, as the page's message carries them.
         public static bool SendPageMessage(IntPtr window, string name, params object[] arguments)
         {
-            Module1.s_cefValues.Clear();
-            void* message = Module1.CefValue(new object[] { name, arguments });
+            NativeMethods.s_cefValues.Clear();
+            void* message = NativeMethods.CefValue(new object[] { name, arguments });
             return ((delegate* unmanaged[Cdecl]<void*, byte>)s_windows[window].Callbacks->Message)(message) != 0;
         }
 
