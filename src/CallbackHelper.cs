@@ -15,7 +15,7 @@ namespace Ixtelin.RIG
 
         public static void delete(void* pointer, long size) => Marshal.FreeHGlobal(new IntPtr(pointer));
 
-        public static CallbackHelper* agn(CallbackHelper* helper, HWND__* hwnd)
+        public static CallbackHelper* ConstructCallbackHelper(CallbackHelper* helper, HWND__* hwnd)
         {
             *helper = default(CallbackHelper);
             helper->m_hwnd = hwnd;

@@ -91,7 +91,7 @@ namespace Ixtelin.RIG
                 }
                 finally
                 {
-                    ((IDisposable)m_disposeEvent).Dispose();
+                    this.m_disposeEvent.Dispose();
                 }
             }
             ReleaseNativeResources();
@@ -115,8 +115,7 @@ namespace Ixtelin.RIG
 
         public void Navigate(Uri url)
         {
-            string URL = url.AbsoluteUri;
-            Url = URL;
+            Url = url.AbsoluteUri;
         }
 
         public void Navigate(string url)
@@ -460,7 +459,7 @@ namespace Ixtelin.RIG
         {
             get
             {
-                return new IntPtr((void*)this.m_hwnd);
+                return new IntPtr(this.m_hwnd);
             }
         }
 
@@ -547,7 +546,7 @@ namespace Ixtelin.RIG
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return ((byte)((NativeMethods.GetWindowLongW(this.m_hwnd, -20) >> 3) & 1)) != 0;
+                return ((NativeMethods.GetWindowLongW(this.m_hwnd, -20) >> 3) & 1) != 0;
             }
         }
 
@@ -558,8 +557,7 @@ namespace Ixtelin.RIG
             {
                 unsafe
                 {
-                    bool result = ((byte)((~(NativeMethods.GetWindowLongW(this.m_hwnd, -20) >> 7) & 1))) != 0;
-                    return result;
+                    return (~(NativeMethods.GetWindowLongW(this.m_hwnd, -20) >> 7) & 1) != 0;
                 }
             }
             [param: MarshalAs(UnmanagedType.U1)]
@@ -659,39 +657,38 @@ namespace Ixtelin.RIG
         {
             unsafe
             {
-                CallbackHelper* ptrArray;
-                CallbackHelper* pTR = (CallbackHelper*)((void*)NativeMethods.@new(sizeof(CallbackHelper)));
-                int num = 0;
+                CallbackHelper* helper;
+                CallbackHelper* memory = (CallbackHelper*)NativeMethods.@new(sizeof(CallbackHelper));
+                bool constructed = false;
                 try
                 {
-                    if (pTR != null)
+                    if (memory != null)
                     {
-                        ptrArray = NativeMethods.agn(pTR, this.m_hwnd);
+                        helper = NativeMethods.ConstructCallbackHelper(memory, this.m_hwnd);
                     }
                     else
                     {
-                        ptrArray = null;
+                        helper = null;
                     }
-                    num = 1;
+                    constructed = true;
                 }
                 finally
                 {
-                    if (num == 0)
+                    if (!constructed)
                     {
-                        NativeMethods.delete(pTR, (long)sizeof(CallbackHelper));
+                        NativeMethods.delete(memory, sizeof(CallbackHelper));
                     }
                 }
-                this.m_callbackHelper = ptrArray;
-                NativeMethods.IGL_RegisterCallbacks(this.m_hwnd, (IIGL_Callbacks*)ptrArray);
+                this.m_callbackHelper = helper;
+                NativeMethods.IGL_RegisterCallbacks(this.m_hwnd, (IIGL_Callbacks*)helper);
                 SetupCallbackHelper();
                 ShowInGame = true;
-                IntPtr ptr = new IntPtr((void*)this.m_hwnd);
-                m_windows.Add(ptr, this);
-                this.m_dragRects.CollectionChanged += new NotifyCollectionChangedEventHandler(this.HandleDragRectsChanged);
+                m_windows.Add(new IntPtr(this.m_hwnd), this);
+                this.m_dragRects.CollectionChanged += this.HandleDragRectsChanged;
                 MinimumSize = new Size(100, 100);
                 NativeMethods.IGL_RegisterRawInputInGame(this.m_hwnd);
-                RegisterMessage("RigWindow.AddDragRects", new MessageDelegate(this.HandleMessage_AddDragRect));
-                RegisterMessage("RigWindow.Close", new MessageDelegate(this.HandleMessage_Close));
+                RegisterMessage("RigWindow.AddDragRects", this.HandleMessage_AddDragRect);
+                RegisterMessage("RigWindow.Close", this.HandleMessage_Close);
             }
         }
 
@@ -702,10 +699,10 @@ namespace Ixtelin.RIG
             {
                 Point position = Position;
                 Size size = Size;
-                *((int*)r) = position.X;
-                *((int*)r + 2) = size.Width + position.X;
-                *((int*)r + 1) = position.Y;
-                *((int*)r + 3) = size.Height + position.Y;
+                r->left = position.X;
+                r->right = size.Width + position.X;
+                r->top = position.Y;
+                r->bottom = size.Height + position.Y;
                 return r;
             }
         }
