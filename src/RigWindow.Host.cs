@@ -164,7 +164,7 @@ namespace Ixtelin.RIG
 
         private void OnHotkeyNotification(HWND__* hWnd, int id, int mods, int vkey) => raise_HotKeyPressed(this, new HotKeyEventArgs(id, (KeyModifier)mods, (Keys)vkey));
 
-        private void OnTouch(HWND__* hWnd, uint ContactId, int LastX, int LastY, uint Events) => raise_Touched(this, new TouchEventArgs(ContactId, new Point(LastX, LastY), Events));
+        private void OnTouch(HWND__* hWnd, uint contactId, int lastX, int lastY, uint events) => raise_Touched(this, new TouchEventArgs(contactId, new Point(lastX, lastY), events));
 
         private void OnKeyPressed(HWND__* hWnd, uint nMsg, ushort usVKey) => raise_KeyPressed(this, new KeyPressedEventArgs(nMsg, (Keys)usVKey));
 

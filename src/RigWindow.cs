@@ -14,7 +14,6 @@ namespace Ixtelin.RIG
 
     public partial class RigWindow : IDisposable
     {
-        // Fields
         protected unsafe HWND__* m_hwnd;
         private InGameStateChangeHandler InGameStateChange_handler;
         private HotkeyNotificationHandler HotkeyNotification_handler;
@@ -143,268 +142,267 @@ namespace Ixtelin.RIG
             throw new ArgumentOutOfRangeException("catcher");
         }
 
-        // Events
         public event EventHandler<InGameStateChangedEventArgs> InGameStateChanged;
 
-        protected void raise_InGameStateChanged(object value0, InGameStateChangedEventArgs value1)
+        protected void raise_InGameStateChanged(object sender, InGameStateChangedEventArgs e)
         {
             EventHandler<InGameStateChangedEventArgs> handler = this.InGameStateChanged;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<HotKeyEventArgs> HotKeyPressed;
 
-        protected void raise_HotKeyPressed(object value0, HotKeyEventArgs value1)
+        protected void raise_HotKeyPressed(object sender, HotKeyEventArgs e)
         {
             EventHandler<HotKeyEventArgs> handler = this.HotKeyPressed;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<TouchEventArgs> Touched;
 
-        protected void raise_Touched(object value0, TouchEventArgs value1)
+        protected void raise_Touched(object sender, TouchEventArgs e)
         {
             EventHandler<TouchEventArgs> handler = this.Touched;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<KeyPressedEventArgs> KeyPressed;
 
-        protected void raise_KeyPressed(object value0, KeyPressedEventArgs value1)
+        protected void raise_KeyPressed(object sender, KeyPressedEventArgs e)
         {
             EventHandler<KeyPressedEventArgs> handler = this.KeyPressed;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<MouseButtonPressedEventArgs> MouseButtonPressed;
 
-        protected void raise_MouseButtonPressed(object value0, MouseButtonPressedEventArgs value1)
+        protected void raise_MouseButtonPressed(object sender, MouseButtonPressedEventArgs e)
         {
             EventHandler<MouseButtonPressedEventArgs> handler = this.MouseButtonPressed;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler ServerStarting;
 
-        protected void raise_ServerStarting(object value0, EventArgs value1)
+        protected void raise_ServerStarting(object sender, EventArgs e)
         {
             EventHandler handler = this.ServerStarting;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<ServerStoppingEventArgs> ServerStopping;
 
-        protected void raise_ServerStopping(object value0, ServerStoppingEventArgs value1)
+        protected void raise_ServerStopping(object sender, ServerStoppingEventArgs e)
         {
             EventHandler<ServerStoppingEventArgs> handler = this.ServerStopping;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
 
-        protected void raise_LoadingStateChanged(object value0, LoadingStateChangedEventArgs value1)
+        protected void raise_LoadingStateChanged(object sender, LoadingStateChangedEventArgs e)
         {
             EventHandler<LoadingStateChangedEventArgs> handler = this.LoadingStateChanged;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<SetDragRectsEventArgs> SetDragRects;
 
-        protected void raise_SetDragRects(object value0, SetDragRectsEventArgs value1)
+        protected void raise_SetDragRects(object sender, SetDragRectsEventArgs e)
         {
             EventHandler<SetDragRectsEventArgs> handler = this.SetDragRects;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<TopWindowChangedEventArgs> TopWindowChanged;
 
-        protected void raise_TopWindowChanged(object value0, TopWindowChangedEventArgs value1)
+        protected void raise_TopWindowChanged(object sender, TopWindowChangedEventArgs e)
         {
             EventHandler<TopWindowChangedEventArgs> handler = this.TopWindowChanged;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<OIMStateChangedEventArgs> OIMStateChanged;
 
-        protected void raise_OIMStateChanged(object value0, OIMStateChangedEventArgs value1)
+        protected void raise_OIMStateChanged(object sender, OIMStateChangedEventArgs e)
         {
             EventHandler<OIMStateChangedEventArgs> handler = this.OIMStateChanged;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<PopupRequestedEventArgs> PopupRequested;
 
-        protected void raise_PopupRequested(object value0, PopupRequestedEventArgs value1)
+        protected void raise_PopupRequested(object sender, PopupRequestedEventArgs e)
         {
             EventHandler<PopupRequestedEventArgs> handler = this.PopupRequested;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<AddressChangedEventArgs> AddressChanged;
 
-        protected void raise_AddressChanged(object value0, AddressChangedEventArgs value1)
+        protected void raise_AddressChanged(object sender, AddressChangedEventArgs e)
         {
-            EventHandler<AddressChangedEventArgs> obj2 = this.AddressChanged;
-            if (obj2 != null)
+            EventHandler<AddressChangedEventArgs> handler = this.AddressChanged;
+            if (handler != null)
             {
-                obj2(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<StatusMessageEventArgs> StatusMessage;
 
-        protected void raise_StatusMessage(object value0, StatusMessageEventArgs value1)
+        protected void raise_StatusMessage(object sender, StatusMessageEventArgs e)
         {
             EventHandler<StatusMessageEventArgs> handler = this.StatusMessage;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<TitleChangedEventArgs> TitleChanged;
 
-        protected void raise_TitleChanged(object value0, TitleChangedEventArgs value1)
+        protected void raise_TitleChanged(object sender, TitleChangedEventArgs e)
         {
             EventHandler<TitleChangedEventArgs> handler = this.TitleChanged;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<LoadedEventArgs> Loaded;
 
-        protected void raise_Loaded(object value0, LoadedEventArgs value1)
+        protected void raise_Loaded(object sender, LoadedEventArgs e)
         {
             EventHandler<LoadedEventArgs> handler = this.Loaded;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<LoadErrorEventArgs> LoadError;
 
-        protected void raise_LoadError(object value0, LoadErrorEventArgs value1)
+        protected void raise_LoadError(object sender, LoadErrorEventArgs e)
         {
             EventHandler<LoadErrorEventArgs> handler = this.LoadError;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<LoadStartedEventArgs> LoadStarted;
 
-        protected void raise_LoadStarted(object value0, LoadStartedEventArgs value1)
+        protected void raise_LoadStarted(object sender, LoadStartedEventArgs e)
         {
             EventHandler<LoadStartedEventArgs> handler = this.LoadStarted;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<NotifyFpsEventArgs> NotifyFps;
 
-        protected void raise_NotifyFps(object value0, NotifyFpsEventArgs value1)
+        protected void raise_NotifyFps(object sender, NotifyFpsEventArgs e)
         {
             EventHandler<NotifyFpsEventArgs> handler = this.NotifyFps;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<PositionChangedEventArgs> PositionChanged;
 
-        protected void raise_PositionChanged(object value0, PositionChangedEventArgs value1)
+        protected void raise_PositionChanged(object sender, PositionChangedEventArgs e)
         {
             EventHandler<PositionChangedEventArgs> handler = this.PositionChanged;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler<BeforeBrowseEventArgs> BeforeBrowse;
 
-        protected void raise_BeforeBrowse(object value0, BeforeBrowseEventArgs value1)
+        protected void raise_BeforeBrowse(object sender, BeforeBrowseEventArgs e)
         {
             EventHandler<BeforeBrowseEventArgs> handler = this.BeforeBrowse;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler Closing;
 
-        protected void raise_Closing(object value0, EventArgs value1)
+        protected void raise_Closing(object sender, EventArgs e)
         {
             EventHandler handler = this.Closing;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler MouseEnter;
 
-        protected void raise_MouseEnter(object value0, EventArgs value1)
+        protected void raise_MouseEnter(object sender, EventArgs e)
         {
             EventHandler handler = this.MouseEnter;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
         public event EventHandler MouseLeave;
 
-        protected void raise_MouseLeave(object value0, EventArgs value1)
+        protected void raise_MouseLeave(object sender, EventArgs e)
         {
             EventHandler handler = this.MouseLeave;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(sender, e);
             }
         }
 
@@ -803,7 +801,7 @@ namespace Ixtelin.RIG
 
         private unsafe delegate void TitleChangedHandler(CefBrowser* browser, string title);
 
-        private unsafe delegate void TouchHandler(HWND__* hWnd, uint ContactId, int LastX, int LastY, uint Events);
+        private unsafe delegate void TouchHandler(HWND__* hWnd, uint contactId, int lastX, int lastY, uint events);
 
         private unsafe delegate int WndProcHandler(HWND__* hWnd, uint msg, uint wParam, int lParam, bool* consumed);
     }
