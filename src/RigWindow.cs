@@ -681,7 +681,7 @@ namespace Ixtelin.RIG
                 NativeMethods.IGL_RegisterCallbacks(this.m_hwnd, (IIGL_Callbacks*)helper);
                 SetupCallbackHelper();
                 ShowInGame = true;
-                m_windows.Add(new IntPtr(this.m_hwnd), this);
+                m_windows.Add(this.Handle, this);
                 this.m_dragRects.CollectionChanged += this.HandleDragRectsChanged;
                 MinimumSize = new Size(100, 100);
                 NativeMethods.IGL_RegisterRawInputInGame(this.m_hwnd);
